@@ -14,6 +14,22 @@ using System.Linq;
 
 namespace ShieldPilot
 {
+    internal sealed class CleanupOptions
+    {
+        public bool UserTemp { get; set; }
+        public bool WindowsTemp { get; set; }
+        public bool Prefetch { get; set; }
+        public bool BrowserData { get; set; }
+        public bool KeepBrowserLogins { get; set; }
+        public string CookieWhitelist { get; set; }
+    }
+
+    internal sealed class CleanupSummary
+    {
+        public int FilesRemoved { get; set; }
+        public long BytesFreed { get; set; }
+    }
+
     internal static class CleanupManager
     {
         /// <summary>
