@@ -101,12 +101,17 @@ namespace ShieldPilot
             }
 
             List<string> rules = new List<string>();
-            // Walks from newest to oldest and keeps each rule name once. The name is taken from
-            // any line, whatever its kind, and each row is returned as "RULE|" plus the name.
+            List<string> removed = new List<string>();
+            // Walks from newest to oldest and keeps each rule name once. A name whose newest line
+            // is a REMOVE line is left out, and each row is returned as "RULE|" plus the name.
             foreach (string line in File.ReadAllLines(AppPaths.FirewallHistory).Reverse())
             {
                 string ruleName = ExtractRuleName(line);
-                if (!string.IsNullOrEmpty(ruleName) && rules.All(existing => existing != "RULE|" + ruleName))
+                if (line.Contains("|REMOVE|"))
+                {
+                    removed.Add(ruleName);
+                }
+                else if (!string.IsNullOrEmpty(ruleName) && !removed.Contains(ruleName) && rules.All(existing => existing != "RULE|" + ruleName))
                 {
                     rules.Add("RULE|" + ruleName);
                 }

@@ -26,6 +26,9 @@ namespace ShieldPilot
                     return false;
                 }
 
+                // Attributes are reset before opening because a read-only file would refuse both
+                // the overwrite and the deletion.
+                info.Attributes = FileAttributes.Normal;
                 long length = info.Length;
                 byte[] buffer = new byte[81920];
 
@@ -42,9 +45,6 @@ namespace ShieldPilot
                     stream.Flush(true);
                 }
 
-                // Attributes are reset before deleting because a read-only file would refuse
-                // deletion.
-                info.Attributes = FileAttributes.Normal;
                 File.Delete(path);
                 return true;
             }

@@ -48,6 +48,10 @@ namespace ShieldPilot
                 catch
                 {
                 }
+                finally
+                {
+                    process.Dispose();
+                }
             }
 
             return processes.OrderByDescending(item => item.MemoryMb).ThenBy(item => item.Name);

@@ -136,10 +136,10 @@ namespace ShieldPilot
                 using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(RunKey, true))
                 using (RegistryKey disabledKey = Registry.CurrentUser.CreateSubKey(DisabledRunKey))
                 {
-                    object value = runKey.GetValue(entry.Name);
+                    object value = runKey.GetValue(entry.Name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     if (value != null)
                     {
-                        disabledKey.SetValue(entry.Name, value);
+                        disabledKey.SetValue(entry.Name, value, runKey.GetValueKind(entry.Name));
                         runKey.DeleteValue(entry.Name, false);
                     }
                 }
@@ -149,10 +149,10 @@ namespace ShieldPilot
                 using (RegistryKey runKey = Registry.CurrentUser.CreateSubKey(RunKey))
                 using (RegistryKey disabledKey = Registry.CurrentUser.OpenSubKey(DisabledRunKey, true))
                 {
-                    object value = disabledKey.GetValue(entry.Name);
+                    object value = disabledKey.GetValue(entry.Name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     if (value != null)
                     {
-                        runKey.SetValue(entry.Name, value);
+                        runKey.SetValue(entry.Name, value, disabledKey.GetValueKind(entry.Name));
                         disabledKey.DeleteValue(entry.Name, false);
                     }
                 }

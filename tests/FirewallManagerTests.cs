@@ -55,6 +55,7 @@ namespace ShieldPilot
 
             Assert.Equal("Removed firewall rule: ShieldPilot - Port - 2525", firewall.RemoveRule(firewall.ExtractRuleName(row)));
             Assert.DoesNotContain("ShieldPilot - Port - 2525", NetshRules());
+            Assert.DoesNotContain("RULE|ShieldPilot - Port - 2525", firewall.GetKnownRules());
             Assert.EndsWith("|REMOVE|ShieldPilot - Port - 2525|removed", firewall.GetRuleHistory().First());
         }
 
