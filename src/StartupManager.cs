@@ -92,10 +92,9 @@ namespace ShieldPilot
 
             // Files parked here are listed with the same Source as live Startup folder files, but
             // with Enabled set to false.
-            string hiddenFolder = AppPaths.DisabledStartupFolder;
-            if (Directory.Exists(hiddenFolder))
+            if (Directory.Exists(AppPaths.DisabledStartupFolder))
             {
-                foreach (string file in Directory.GetFiles(hiddenFolder))
+                foreach (string file in Directory.GetFiles(AppPaths.DisabledStartupFolder))
                 {
                     entries.Add(new StartupEntry
                     {
