@@ -162,7 +162,7 @@ namespace ShieldPilot
 
             summary.FilesRemoved += files;
             summary.BytesFreed += bytes;
-            log(label + ": removed " + files.ToString("N0") + " files, " + FormatBytesLocal(bytes) + ".");
+            log(label + ": removed " + files.ToString("N0") + " files, " + FormatBytes(bytes) + ".");
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace ShieldPilot
             {
                 summary.FilesRemoved += 1;
                 summary.BytesFreed += size;
-                log(label + ": removed " + FormatBytesLocal(size) + ".");
+                log(label + ": removed " + FormatBytes(size) + ".");
             }
             else
             {
@@ -269,7 +269,7 @@ namespace ShieldPilot
         /// bytes becomes 1536 and then 1.5, giving "1.5 MB". The format "0.##" keeps at most two
         /// decimals and drops trailing zeros.
         /// </summary>
-        private static string FormatBytesLocal(long bytes)
+        private static string FormatBytes(long bytes)
         {
             double value = bytes;
             string[] units = new[] { "B", "KB", "MB", "GB" };
