@@ -1,7 +1,7 @@
 /*
- * Tests for the cleanup job: user temp and browser files made under the test run's own TMPDIR and
- * HOME are removed and counted, and KeepBrowserLogins keeps the cookie files. Clean empties the
- * whole temp folder, so the tests of this assembly run one at a time.
+ * Tests for cleanup: user temp and browser files made under the test run's own TMPDIR and HOME
+ * are removed and counted, and KeepBrowserLogins keeps the cookie files. Clean empties the whole
+ * temp folder, so the tests of this assembly run one at a time.
  */
 using System;
 using System.Collections.Generic;

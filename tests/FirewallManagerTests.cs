@@ -1,7 +1,7 @@
 /*
- * Tests for the firewall jobs: blocking a program, a port and an address, removing a rule, and the
- * known-rule and history lists, all run through stubs/netsh.exe on PATH, whose rules file under
- * HOME shows what reached the firewall.
+ * Tests for the firewall tools: blocking a program, a port and an address, removing a rule, and
+ * the known-rule and history lists, all run through stubs/netsh.exe on PATH, whose rules file
+ * under HOME shows what reached the firewall.
  */
 using System;
 using System.Collections.Generic;
